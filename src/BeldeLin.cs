@@ -8,8 +8,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Xml.Serialization;
 using System.Collections;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebControls;
 
 
 namespace DorroRex

@@ -6,9 +6,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Client;
 
 namespace DorroRex
 {
