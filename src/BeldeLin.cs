@@ -267,7 +267,7 @@ namespace DorroRex
                         doubleSize = (optionValue != "0");
                         break;
                     case "squaresize":
-                        squareSize = (optionValue == "0");
+                        squareSize = (optionValue == "1");
                         break;
                     case "popup":
                         modalPopup = (optionValue == "1");
@@ -583,7 +583,7 @@ namespace DorroRex
                                 arrow = "/_layouts/images/DorroRex/RightArrow" + arrow + ".png";
                                 if (spVersion == 15)
                                 {
-                                    arrow = arrow.Replace("/_layouts", "/layouts/15");
+                                    arrow = arrow.Replace("/_layouts", "/_layouts/15");
                                 }
                             }
 
@@ -719,7 +719,7 @@ namespace DorroRex
 
                             for (int c1 = 0; c1 < nbrOfItems; c1++)
                             {
-                                if (c1 > maxItems)
+                                if (c1 >= maxItems)
                                 {
                                     break;
                                 }
