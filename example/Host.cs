@@ -89,7 +89,7 @@ namespace DorroRex
             }
             links.Fields.Add("URL", SPFieldType.URL);
             links.Fields.Add("Picture", SPFieldType.URL);
-            AddItem(links, null, "Title", "Home", "URL", DemoUrl + ", Home page", "Picture", "/sites/demo/Pictures/home.png, Home", "Description", "The start page", "Tooltip", "Go home");
+            AddItem(links, null, "Title", "Home", "URL", DemoUrl + ", Home page", "Picture", "/sites/demo/Pictures/home.png, Home", "Description", "The start page", "Tooltip", "Go home", "Target", "new window");
             AddItem(links, null, "Title", "News", "URL", DemoUrl + "/News.aspx, News", "Picture", "/sites/demo/Pictures/news.png", "Color", "#ffcc00");
             AddItem(links, null, "Title", "Report", "URL", DemoUrl + "/Report.aspx, Report", "Picture", "/sites/demo/Pictures/report.png", "Target", "popup");
             AddItem(links, null, "Title", "Team room", "URL", DemoUrl + "/Team, Team", "Picture", "/sites/demo/Pictures/team.png", "Groups", "Members");
@@ -104,6 +104,7 @@ namespace DorroRex
             AddItem(pictures, null, "FileRef", "/sites/demo/Pictures/banner.png", "Title", "Banner", "ImageWidth", 200, "ImageHeight", 100);
             AddItem(pictures, null, "FileRef", "/sites/demo/Pictures/square.png", "Title", "Square", "ImageWidth", 100, "ImageHeight", 100);
             SPFolder icons = pictures.AddFolder("Icons");
+            pictures.Views.Add("Top", 1);
             AddItem(pictures, icons, "FileRef", "/sites/demo/Pictures/Icons/mail.png", "Title", "Mail", "ImageWidth", 32, "ImageHeight", 32);
             AddItem(pictures, icons, "FileRef", "/sites/demo/Pictures/Icons/phone.png", "Title", "Phone", "ImageWidth", 32, "ImageHeight", 32);
 
