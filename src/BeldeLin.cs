@@ -594,6 +594,11 @@ namespace DorroRex
                                 int p1 = _MenuCSSstyle.IndexOf("padding:");
 
                                 padding = _MenuCSSstyle.Substring(p1 + 8);
+                                int p2 = padding.IndexOf(";");
+                                if (p2 >= 0)
+                                {
+                                    padding = padding.Substring(0, p2);
+                                }
                                 padding = padding.Replace("px", "");
                             }
                             string myIconStyle = _IconStyle;
@@ -724,6 +729,7 @@ namespace DorroRex
                                     break;
                                 }
                                 SPListItem item = null;
+                                SPWeb subWeb = null;
                                 if (isCurrentWeb == false)
                                 {
 
@@ -738,6 +744,10 @@ namespace DorroRex
                                         dmp += "<hr><li><b>ID=" + item.ID + "</b>";
 
                                     }
+                                }
+                                else
+                                {
+                                    subWeb = wc[c1];
                                 }
 
                                 if (isCurrentWeb || item.Folder == null)
@@ -774,11 +784,10 @@ namespace DorroRex
                                                             dmp += "<li>resolving group:" + groupName;
 
                                                         }
-                                                        // get a SPGroup object by name
-                                                        SPGroup aSPGroup = web.Groups[groupName];
-
                                                         try
                                                         {
+                                                            // get a SPGroup object by name
+                                                            SPGroup aSPGroup = web.Groups[groupName];
                                                             // is the user in the group?
                                                             if (aSPGroup != null)
                                                             {
@@ -828,7 +837,7 @@ namespace DorroRex
                                     if (isCurrentWeb == true)
                                     {
                                         #region sub sites
-                                        curURL_String = wc[c1].Url;
+                                        curURL_String = subWeb.Url;
                                         if (showDMP)
                                         {
                                             dmp += "<li>URL=" + curURL_String;
@@ -912,7 +921,7 @@ namespace DorroRex
                                     if (isCurrentWeb == true)
                                     {
                                         #region sub sites
-                                        curTitle = wc[c1].Title;
+                                        curTitle = subWeb.Title;
                                         if (showDMP)
                                         {
                                             dmp += "<br>Title=" + curTitle;
@@ -966,7 +975,7 @@ namespace DorroRex
                                         #region sub sites
                                         if (!string.IsNullOrEmpty(_DescriptionColumn))
                                         {
-                                            curDescription = wc[c1].Description;
+                                            curDescription = subWeb.Description;
                                         }
                                         #endregion sub sites
                                     }
@@ -1035,7 +1044,7 @@ namespace DorroRex
                                             {
                                                 if (icon == "siteicon")
                                                 {
-                                                    curImageURL = wc[c1].SiteLogoUrl;
+                                                    curImageURL = subWeb.SiteLogoUrl;
                                                 }
                                                 else
                                                 {
@@ -1423,6 +1432,10 @@ namespace DorroRex
 
                                     }
                                 }
+                                if (subWeb != null)
+                                {
+                                    subWeb.Dispose();
+                                }
                             }
                             if (showDMP)
                             {
@@ -1432,7 +1445,7 @@ namespace DorroRex
                             if ((horizontalLayout == false) && (count > 0))
                             {
 
-                                for (int _count = count2; _count < _NbrColumns; _count++)
+                                for (int _count = count; _count < _NbrColumns; _count++)
                                 {
                                     lit += "<td></td>";
                                     if (_Layout == layouts.vertical)

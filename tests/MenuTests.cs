@@ -119,10 +119,8 @@ namespace DorroRex
             Assert.DoesNotContain(">Settings<", html);
 
             SPSite site = Host.DemoSite();
-            Host.AddItem(site.OpenWeb().Lists["Links"], null, "Title", "Lost", "Groups", "Nobody");
-            html = Render(site, Page, "ListName=Links");
-            Assert.Contains("<br>Group Filter Error: ", html);
-            Assert.DoesNotContain(">Lost<", html);
+            Host.AddItem(site.OpenWeb().Lists["Links"], null, "Title", "Found", "Groups", "Nobody; Members");
+            Assert.Contains(">Found<", Render(site, Page, "ListName=Links"));
         }
 
         [Theory]
