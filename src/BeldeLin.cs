@@ -501,7 +501,7 @@ namespace DorroRex
                                 {
                                     if (showDMP)
                                     {
-                                        dmp += "<li>searching Folder:" + myFolder.Name;
+                                        dmp += "<li>searching Folder:" + HttpUtility.HtmlEncode(myFolder.Name);
 
                                     }
                                     if (myFolder.Name.ToLower() == listParts[1].ToLower())
@@ -772,7 +772,7 @@ namespace DorroRex
                                                     string groupData = item["Groups"].ToString();
                                                     if (showDMP)
                                                     {
-                                                        dmp += "<li>Groups found:" + groupData;
+                                                        dmp += "<li>Groups found:" + HttpUtility.HtmlEncode(groupData);
 
                                                     }
                                                     // get each allowed group
@@ -781,7 +781,7 @@ namespace DorroRex
                                                         string groupName = aGroup.Trim();
                                                         if (showDMP)
                                                         {
-                                                            dmp += "<li>resolving group:" + groupName;
+                                                            dmp += "<li>resolving group:" + HttpUtility.HtmlEncode(groupName);
 
                                                         }
                                                         try
@@ -840,7 +840,7 @@ namespace DorroRex
                                         curURL_String = subWeb.Url;
                                         if (showDMP)
                                         {
-                                            dmp += "<li>URL=" + curURL_String;
+                                            dmp += "<li>URL=" + HttpUtility.HtmlEncode(curURL_String);
                                         }
                                         hasURL = true;
                                         #endregion sub sites
@@ -879,7 +879,7 @@ namespace DorroRex
                                                         SPFieldUrlValue u1 = new SPFieldUrlValue(item[_URLColumn].ToString());
                                                         if (showDMP)
                                                         {
-                                                            dmp += "<li>URL=" + u1.Url + "|URL description=" + u1.Description;
+                                                            dmp += "<li>URL=" + HttpUtility.HtmlEncode(u1.Url) + "|URL description=" + HttpUtility.HtmlEncode(u1.Description);
                                                         }
                                                         curURL_String = u1.Url;
                                                     }
@@ -924,7 +924,7 @@ namespace DorroRex
                                         curTitle = subWeb.Title;
                                         if (showDMP)
                                         {
-                                            dmp += "<br>Title=" + curTitle;
+                                            dmp += "<br>Title=" + HttpUtility.HtmlEncode(curTitle);
                                         }
                                         #endregion sub sites
                                     }
@@ -938,7 +938,7 @@ namespace DorroRex
                                                 curTitle = item[_TitleColumn].ToString();
                                                 if (showDMP)
                                                 {
-                                                    dmp += "<li>Title=" + curTitle;
+                                                    dmp += "<li>Title=" + HttpUtility.HtmlEncode(curTitle);
                                                 }
                                                 if (item.Fields.GetField(_TitleColumn).Type == SPFieldType.Calculated)
                                                 {
@@ -1016,13 +1016,15 @@ namespace DorroRex
                                         }
                                         #endregion list items
                                     }
+                                    curTitle = HttpUtility.HtmlEncode(curTitle);
+                                    curDescription = HttpUtility.HtmlEncode(curDescription);
                                     string myCSSstyle = _ItemCSSstyle;
                                     string itemColor = "";
                                     try
                                     {
                                         if ((colorFound == true) && (item["Color"] != null))
                                         {
-                                            itemColor = item["Color"].ToString();
+                                            itemColor = HttpUtility.HtmlAttributeEncode(item["Color"].ToString());
                                             myCSSstyle += ";background-color:" + itemColor;
                                             if (showDMP)
                                             {
@@ -1063,7 +1065,7 @@ namespace DorroRex
                                                     curImageURL = item[_PictureColumn].ToString();
                                                     if (showDMP)
                                                     {
-                                                        dmp += "<li>PictureColumn=" + curImageURL;
+                                                        dmp += "<li>PictureColumn=" + HttpUtility.HtmlEncode(curImageURL);
                                                         if (_PictureColumn != "FileRef")
                                                         {
                                                             dmp += "|" + item.Fields[_PictureColumn].Type;
@@ -1265,13 +1267,13 @@ namespace DorroRex
                                         }
 
                                         //--- Menu icon
-                                        theHotLink = " href='" + curURL_String + "'" + theTarget;
+                                        theHotLink = " href='" + HttpUtility.HtmlAttributeEncode(curURL_String) + "'" + theTarget;
 
                                         if (modalPopup || popupWindow)
                                         {
                                             if (!curURL_String.StartsWith("mailto:"))
                                             {
-                                                theHotLink = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + curURL_String + "', title:'Details'})}tdql1();\" href=\"#\"";
+                                                theHotLink = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(curURL_String)) + "', title:'Details'})}tdql1();\" href=\"#\"";
                                             }
                                         }
 
@@ -1311,11 +1313,11 @@ namespace DorroRex
                                         }
                                         if (curImageURL.StartsWith("fa-"))
                                         {
-                                            theHotLinkedIconSection += "<i style='font-size:" + faIconSize + "pt' class='fa " + curImageURL + "'></i>";
+                                            theHotLinkedIconSection += "<i style='font-size:" + faIconSize + "pt' class='fa " + HttpUtility.HtmlAttributeEncode(curImageURL) + "'></i>";
                                         }
                                         else
                                         {
-                                            theHotLinkedIconSection += "<img class=BeldeLinIcon " + itemAlign + hoverScript + "style='display:block; margin:0px; border:none;' src='" + curImageURL + "' width='" + iIconWidth + "'" + imgHeight + " alt='" + imageAlt + "' title='" + imageAlt + "'/>";
+                                            theHotLinkedIconSection += "<img class=BeldeLinIcon " + itemAlign + hoverScript + "style='display:block; margin:0px; border:none;' src='" + HttpUtility.HtmlAttributeEncode(curImageURL) + "' width='" + iIconWidth + "'" + imgHeight + " alt='" + imageAlt + "' title='" + imageAlt + "'/>";
                                         }
                                         if (_Layout == layouts.horizontal)
                                         {

@@ -40,6 +40,13 @@ namespace DorroRex
             Assert.Contains("showModalDialog({url:'http://localhost/sites/demo/Report.aspx', title:'Details'})", html);
             Assert.Contains("<tr><td colspan=4 class=AEMWfooter style='padding-left:5px;'>More</td></tr></table>", html);
             Assert.Equal(2, Count(html, "<tr><td width=48"));
+
+            SPSite site = Host.DemoSite();
+            Host.AddItem(site.OpenWeb().Lists["Links"], null, "Title", "Tips & tricks", "URL", Host.DemoUrl + "/Tom's.aspx, Tips", "Picture", "/sites/demo/Pictures/Tom's.png", "Description", "Do's & don'ts");
+            html = Render(site, Page, "ListName=Links", "PictureColumn=Picture", "DescriptionColumn=Description");
+            Assert.Contains("<a class=AEMWpiclink href='http://localhost/sites/demo/Tom&#39;s.aspx'><img class=BeldeLinIcon style='display:block; margin:0px; border:none;' src='/sites/demo/Pictures/Tom&#39;s.png'", html);
+            Assert.Contains(">Tips &amp; tricks</a><br/>Do&#39;s &amp; don&#39;ts</td>", html);
+            Assert.Contains("{url:'http://localhost/sites/demo/Tom\\u0027s.aspx'", Render(site, Page, "ListName=Links", "PictureColumn=Picture", "Options=popup=1"));
         }
 
         [Theory]
@@ -103,7 +110,7 @@ namespace DorroRex
 
             string detailView = "href='http://localhost/sites/columns/Lists/Columns/DispForm.aspx?ID=2";
             html = Render(ColumnsSite(), Page, "ListName=Columns", "URLColumn=DetailView", "PictureColumn=");
-            Assert.Contains(detailView + "&Source=%2fsites%2fdemo%2fdefault.aspx'><img class=BeldeLinIcon style='display:block; margin:0px; border:none;' src='http://localhost/sites/columns/Lists/Columns/Attachments/2/att.png'", html);
+            Assert.Contains(detailView + "&amp;Source=%2fsites%2fdemo%2fdefault.aspx'><img class=BeldeLinIcon style='display:block; margin:0px; border:none;' src='http://localhost/sites/columns/Lists/Columns/Attachments/2/att.png'", html);
             Assert.Contains("{url:'http://localhost/sites/columns/Lists/Columns/DispForm.aspx?ID=2'", Render(ColumnsSite(), Page, "ListName=Columns", "URLColumn=DetailView", "PictureColumn=", "Options=popup=1"));
 
             html = Render("ListName=Pictures", "URLColumn=FileRef");
