@@ -306,11 +306,11 @@ namespace DorroRex
             int iThumbnailWidth = _ThumbnailWidth;
             int spVersion = 15;
 
-            string licStatus = _Footer;
+            string footerText = _Footer;
             bool noEmptyError = false;
-            if (licStatus.EndsWith("/suppressempty"))
+            if (footerText.EndsWith("/suppressempty"))
             {
-                licStatus = licStatus.Replace("/suppressempty", "");
+                footerText = footerText.Replace("/suppressempty", "");
                 noEmptyError = true;
             }
 
@@ -375,7 +375,7 @@ namespace DorroRex
             SPWeb web = null;
             bool useRemoteSite = false;
             bool userUnknown = true;
-            bool isCurrentWeb = false;
+            bool showSubsites = false;
 
             //--------------------
             //--- Web Site and List
@@ -444,7 +444,7 @@ namespace DorroRex
                         {
                             wc = web.Webs;
                             nbrOfItems = wc.Count;
-                            isCurrentWeb = true;
+                            showSubsites = true;
                         }
                         else
                         {
@@ -648,7 +648,7 @@ namespace DorroRex
                             {
                                 lit += "<tr>";
                             }
-                            if (isCurrentWeb == false)
+                            if (showSubsites == false)
                             {
                                 titleFieldFound = list.Fields.ContainsField(_TitleColumn);
                                 descriptionFound = list.Fields.ContainsField(_DescriptionColumn);
@@ -662,7 +662,7 @@ namespace DorroRex
                             }
                             //--- menu items
                             int count = 0;
-                            int count2 = 0;
+                            int itemsInRow = 0;
                             string curURL = HttpContext.Current.Request.Url.PathAndQuery;
                             string curUser = "";
                             string curUser2 = "";
@@ -730,7 +730,7 @@ namespace DorroRex
                                 }
                                 SPListItem item = null;
                                 SPWeb subWeb = null;
-                                if (isCurrentWeb == false)
+                                if (showSubsites == false)
                                 {
 
                                     item = (SPListItem)items[(int)presentation[c1]];
@@ -750,7 +750,7 @@ namespace DorroRex
                                     subWeb = wc[c1];
                                 }
 
-                                if (isCurrentWeb || item.Folder == null)
+                                if (showSubsites || item.Folder == null)
                                 {
                                     if (showDMP)
                                     {
@@ -834,7 +834,7 @@ namespace DorroRex
                                     string curURL_String = "";
                                     bool hasURL = false;
 
-                                    if (isCurrentWeb == true)
+                                    if (showSubsites == true)
                                     {
                                         #region sub sites
                                         curURL_String = subWeb.Url;
@@ -876,12 +876,12 @@ namespace DorroRex
                                                     }
                                                     else if (item.Fields[_URLColumn].Type == SPFieldType.URL)
                                                     {
-                                                        SPFieldUrlValue u1 = new SPFieldUrlValue(item[_URLColumn].ToString());
+                                                        SPFieldUrlValue urlValue = new SPFieldUrlValue(item[_URLColumn].ToString());
                                                         if (showDMP)
                                                         {
-                                                            dmp += "<li>URL=" + HttpUtility.HtmlEncode(u1.Url) + "|URL description=" + HttpUtility.HtmlEncode(u1.Description);
+                                                            dmp += "<li>URL=" + HttpUtility.HtmlEncode(urlValue.Url) + "|URL description=" + HttpUtility.HtmlEncode(urlValue.Description);
                                                         }
-                                                        curURL_String = u1.Url;
+                                                        curURL_String = urlValue.Url;
                                                     }
                                                     else
                                                     {
@@ -918,7 +918,7 @@ namespace DorroRex
 
 
 
-                                    if (isCurrentWeb == true)
+                                    if (showSubsites == true)
                                     {
                                         #region sub sites
                                         curTitle = subWeb.Title;
@@ -970,7 +970,7 @@ namespace DorroRex
 
 
 
-                                    if (isCurrentWeb == true)
+                                    if (showSubsites == true)
                                     {
                                         #region sub sites
                                         if (!string.IsNullOrEmpty(_DescriptionColumn))
@@ -1039,7 +1039,7 @@ namespace DorroRex
 
                                     if (iThumbnailWidth > 0)
                                     {
-                                        if (isCurrentWeb == true)
+                                        if (showSubsites == true)
                                         {
                                             #region sub sites
                                             if (!string.IsNullOrEmpty(icon))
@@ -1152,7 +1152,7 @@ namespace DorroRex
                                     }
                                     if (showDMP)
                                     {
-                                        dmp += "<li>A:count/mod=" + count + "|" + (count % _NbrColumns) + "|" + count2;
+                                        dmp += "<li>A:count/mod=" + count + "|" + (count % _NbrColumns) + "|" + itemsInRow;
                                     }
                                     if ((horizontalLayout == false) && (count == 0))
                                     {
@@ -1161,10 +1161,10 @@ namespace DorroRex
                                             dmp += " -> new row";
                                         }
                                         lit += "<tr>";
-                                        count2 = 0;
+                                        itemsInRow = 0;
                                     }
                                     count++;
-                                    count2++;
+                                    itemsInRow++;
 
 
 
@@ -1178,7 +1178,7 @@ namespace DorroRex
 
                                     //---Each time there is a picture URL, or when listing sub sites,
                                     //---an icon (with optional text) is rendered to click on.
-                                    if ((!string.IsNullOrEmpty(curImageURL)) || isCurrentWeb == true)
+                                    if ((!string.IsNullOrEmpty(curImageURL)) || showSubsites == true)
                                     {
 
                                         if (curImageURL.StartsWith("<img"))
@@ -1273,7 +1273,7 @@ namespace DorroRex
                                         {
                                             if (!curURL_String.StartsWith("mailto:"))
                                             {
-                                                theHotLink = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(curURL_String)) + "', title:'Details'})}tdql1();\" href=\"#\"";
+                                                theHotLink = " onclick=\"javascript:function openDetails(){SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(curURL_String)) + "', title:'Details'})}openDetails();\" href=\"#\"";
                                             }
                                         }
 
@@ -1378,8 +1378,8 @@ namespace DorroRex
                                         {
                                             myIconStyle += ";background-color:" + itemColor;
                                         }
-                                        string myColor = myIconStyle.Replace("{color}", itemColor);
-                                        lit += "<td" + myDoubleSizeString + " width=" + _ThumbnailWidth + " class=AEMWicon style='" + myColor + "'>";
+                                        string coloredIconStyle = myIconStyle.Replace("{color}", itemColor);
+                                        lit += "<td" + myDoubleSizeString + " width=" + _ThumbnailWidth + " class=AEMWicon style='" + coloredIconStyle + "'>";
                                     }
                                     lit += theHotLinkedIconSection;
                                     lit += "</td>";
@@ -1420,7 +1420,7 @@ namespace DorroRex
 
                                         if (showDMP)
                                         {
-                                            dmp += "<li>B:count/mod=" + count + "|" + (count % _NbrColumns) + "|" + count2;
+                                            dmp += "<li>B:count/mod=" + count + "|" + (count % _NbrColumns) + "|" + itemsInRow;
                                         }
                                         if (count >= _NbrColumns)
                                         {
@@ -1447,7 +1447,7 @@ namespace DorroRex
                             if ((horizontalLayout == false) && (count > 0))
                             {
 
-                                for (int _count = count; _count < _NbrColumns; _count++)
+                                for (int column = count; column < _NbrColumns; column++)
                                 {
                                     lit += "<td></td>";
                                     if (_Layout == layouts.vertical)
@@ -1462,13 +1462,13 @@ namespace DorroRex
                             {
                                 lit += "</tr>";
                             }
-                            if (!string.IsNullOrEmpty(licStatus))
+                            if (!string.IsNullOrEmpty(footerText))
                             {
                                 if (string.IsNullOrEmpty(footerStyle))
                                 {
                                     footerStyle = _ItemCSSstyle;
                                 }
-                                lit += "<tr><td " + colSpanString + " class=AEMWfooter style='" + footerStyle + "'>" + licStatus + "</td></tr>";
+                                lit += "<tr><td " + colSpanString + " class=AEMWfooter style='" + footerStyle + "'>" + footerText + "</td></tr>";
                             }
 
                             lit += "</table>"; //--- container
