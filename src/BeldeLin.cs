@@ -205,8 +205,7 @@ namespace DorroRex
             MyEditor editor = new MyEditor();
             editor.ID = ID + "_editorPart";
             editors.Add(editor);
-            EditorPartCollection editorsCollection = new EditorPartCollection(editors);
-            return editorsCollection;
+            return new EditorPartCollection(editors);
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -223,8 +222,7 @@ namespace DorroRex
             }
 
             bool showDebug = true;
-            string myOptions = _Options;
-            string[] options = myOptions.Split('|');
+            string[] options = _Options.Split('|');
 
             bool showDMP = false;
             string headerStyle = "";
@@ -699,8 +697,7 @@ namespace DorroRex
                                     dmp += "<li>Shuffling=" + nbrOfItems;
 
                                 }
-                                DateTime rndTime = DateTime.Now;
-                                Random rnd = new Random(rndTime.Millisecond);
+                                Random rnd = new Random(DateTime.Now.Millisecond);
 
                                 int tmp = 0;
                                 int p3;
@@ -733,7 +730,7 @@ namespace DorroRex
                                 if (showSubsites == false)
                                 {
 
-                                    item = (SPListItem)items[(int)presentation[c1]];
+                                    item = items[(int)presentation[c1]];
 
                                     if (item.Folder != null)
                                     {
@@ -851,7 +848,7 @@ namespace DorroRex
                                         {
                                             string managedPath = "";
                                             string webPath = "/Lists/";
-                                            if ((list_BaseTemplate == 109) || (list_BaseTemplate == 851))
+                                            if ((list_BaseTemplate == (int)SPListTemplateType.PictureLibrary) || (list_BaseTemplate == (int)SPListTemplateType.AssetLibrary))
                                             {
                                                 managedPath = "/Forms";
                                                 webPath = "/";
@@ -950,7 +947,7 @@ namespace DorroRex
                                                     curTitle = curTitle.Substring(p1 + 2);
                                                 }
                                             }
-                                            else if (titleFieldFound == false && list_BaseTemplate != 103)
+                                            else if (titleFieldFound == false && list_BaseTemplate != (int)SPListTemplateType.Links)
                                             {
                                                 lit += "<br>Title (" + _TitleColumn + ") column not found";
                                             }
@@ -1297,8 +1294,7 @@ namespace DorroRex
                                         {
                                             iIconWidth *= 2;
                                             int paddingValue = 0;
-                                            string myString = padding;
-                                            if (int.TryParse(myString, out paddingValue))
+                                            if (int.TryParse(padding, out paddingValue))
                                             {
                                                 iIconWidth += paddingValue * 2;
                                             }

@@ -11,7 +11,8 @@ namespace Microsoft.SharePoint
     {
         GenericList = 100,
         Links = 103,
-        PictureLibrary = 109
+        PictureLibrary = 109,
+        AssetLibrary = 851
     }
 
     public enum SPFieldType
