@@ -1506,7 +1506,7 @@ namespace DorroRex
             {
                 lit += "<br>Site not found:" + HttpUtility.HtmlEncode(site);
             }
-            //--- close dialog
+            //--- load the dialog script
             lit += "<script type=\"text/javascript\">\n";
             lit += "SP.SOD.executeFunc('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', null);\n";
             lit += "</script>\n";
